@@ -21,8 +21,11 @@ namespace CX1200FWUpdater
         {
             try
             {
-                WebClient client = new WebClient();
-                string sPage = client.DownloadString("http://" + hostName + "/status.html");
+                string sPage;
+                using (WebClient client = new WebClient())
+                {
+                    sPage = client.DownloadString("http://" + hostName + "/status.html");
+                }
                 Match ripMatch = Regex.Match(sPage, "Rip Firmware: ([^<\r\n]+)");
                 Match engineMatch = Regex.Match(sPage, "Engine Firmware: ([^<\r\n]+)");
                 if (!ripMatch.Success || !engineMatch.Success)
