@@ -44,7 +44,7 @@ namespace CX1200FWUpdater.Tests
                 {
                     Control label1 = running["label1"];
                     Button buttonUpdate = (Button)running["buttonUpdate"];
-                    Assert.True(running.WaitFor(() => buttonUpdate.Enabled, 20));
+                    Assert.True(running.WaitFor(() => label1.Text.Contains("Your Rip firmware NEEDS"), 20));
                     running.form.Invoke(new Action(buttonUpdate.PerformClick));
                     Assert.True(running.WaitFor(() => label1.Text.Contains("Your Rip firmware DOES NOT"), 90));
                     Assert.Contains("Installed D", label1.Text);
