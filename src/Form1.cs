@@ -238,12 +238,24 @@ namespace CX1200FWUpdater
                 {
                     if (statusReader.GetCX1200SettingsFromWeb(args.hostName))
                     {
-                        // During polling, the engine version is read as the two characters at
-                        // index 12 and compared with LatestEngineFWVersion, whichever engine
-                        // branch DisplayVersion took.
-                        string enginePartString = statusReader.engineFW.Substring(12, 2);
+                        // During polling, the engine version is read and compared as in the
+                        // engine branch that DisplayVersion takes: the two characters at index 12
+                        // against LatestEngineFWVersion when the string has "Primera", else the
+                        // character after "E162dPr" against LatestEngineFWVersionAlt.
+                        string enginePartString;
+                        int bundledEngVersion;
+                        if (statusReader.engineFW.Contains("Primera"))
+                        {
+                            enginePartString = statusReader.engineFW.Substring(12, 2);
+                            bundledEngVersion = Properties.Settings.Default.LatestEngineFWVersion;
+                        }
+                        else
+                        {
+                            enginePartString = statusReader.engineFW.Substring(statusReader.engineFW.IndexOf("E162dPr") + 7, 1);
+                            bundledEngVersion = Properties.Settings.Default.LatestEngineFWVersionAlt;
+                        }
                         int engineVersion = System.Convert.ToInt32(enginePartString);
-                        if (engineVersion >= Properties.Settings.Default.LatestEngineFWVersion)
+                        if (engineVersion >= bundledEngVersion)
                             break;
                     }
                     System.Threading.Thread.Sleep(10000);

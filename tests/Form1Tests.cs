@@ -30,7 +30,7 @@ namespace CX1200FWUpdater.Tests
         }
 
         [Fact]
-        public void UpdateSendsTheRipFileAndTheRecheckShowsNothingToUpdate()
+        public void UpdateSendsBothFilesAndTheRecheckShowsNothingToUpdate()
         {
             // Form1 looks for the bundled files beside the exe; under the test host that is the
             // host's folder, so the names lead from there back to this folder
@@ -39,15 +39,17 @@ namespace CX1200FWUpdater.Tests
             Properties.Settings.Default["BundledEngineFWFile"] = sBack + "EngineFW.bin";
             try
             {
-                using (new RunningPrinter("CX1200_RIP_FW_C.08", "E162dPr3_Rev12"))
+                // The new engine string has "01" at index 12, where a Primera string has its version
+                using (new RunningPrinter("CX1200_RIP_FW_C.08", "E162dPr2_Rev11"))
                 using (RunningForm running = new RunningForm())
                 {
                     Control label1 = running["label1"];
                     Button buttonUpdate = (Button)running["buttonUpdate"];
                     Assert.True(running.WaitFor(() => label1.Text.Contains("Your Rip firmware NEEDS"), 20));
                     running.form.Invoke(new Action(buttonUpdate.PerformClick));
-                    Assert.True(running.WaitFor(() => label1.Text.Contains("Your Rip firmware DOES NOT"), 90));
+                    Assert.True(running.WaitFor(() => label1.Text.Contains("Your Rip firmware DOES NOT"), 150));
                     Assert.Contains("Installed D", label1.Text);
+                    Assert.Contains("Your Engine firmware DOES NOT need updating\n   Installed 3", label1.Text);
                 }
             }
             finally
