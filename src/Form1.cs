@@ -131,12 +131,12 @@ namespace CX1200FWUpdater
                     int bundledEngVersion = Properties.Settings.Default.LatestEngineFWVersionAlt;
                     if (engineVersion < bundledEngVersion)
                     {
-                        labelMessage += "Your Engine firmware NEEDS updating\n   Installed " + engineVersion.ToString() + ", Bundled " + Properties.Settings.Default.LatestEngineFWVersion.ToString() + "\n";
+                        labelMessage += "Your Engine firmware NEEDS updating\n   Installed " + engineVersion.ToString() + ", Bundled " + Properties.Settings.Default.LatestEngineFWVersionAlt.ToString() + "\n";
                         fEngineNeedsUpdate = true;
                     }
                     else
                     {
-                        labelMessage += "Your Engine firmware DOES NOT need updating\n   Installed " + engineVersion.ToString() + ", Bundled " + Properties.Settings.Default.LatestEngineFWVersion.ToString() + "\n";
+                        labelMessage += "Your Engine firmware DOES NOT need updating\n   Installed " + engineVersion.ToString() + ", Bundled " + Properties.Settings.Default.LatestEngineFWVersionAlt.ToString() + "\n";
                         fEngineNeedsUpdate = false;
                     }
                 }
