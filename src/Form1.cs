@@ -379,6 +379,9 @@ namespace CX1200FWUpdater
             if (!info.Exists)
             {
                 MessageBox.Show("Engine firmware file " + sEngineFile + " does not exist");
+                buttonClose.Enabled = true;
+                buttonUpdate.Enabled = true;
+                progressBar1.Visible = false;
                 return;
             }
             string sRipFile = Application.StartupPath + "\\" + Properties.Settings.Default.BundledRipFWFile;
@@ -386,6 +389,9 @@ namespace CX1200FWUpdater
             if (!info.Exists)
             {
                 MessageBox.Show("Rip firmware file " + sRipFile + " does not exist");
+                buttonClose.Enabled = true;
+                buttonUpdate.Enabled = true;
+                progressBar1.Visible = false;
                 return;
             }
 
