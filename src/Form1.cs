@@ -285,6 +285,10 @@ namespace CX1200FWUpdater
             buttonUpdate.Enabled = true;
 
             label2.Text = "";
+            if (e.Error != null)
+            {
+                MessageBox.Show("Error updating the firmware.  Please restart the printer and try again (" + e.Error.Message + ")");
+            }
             // Verify Update
             if (!DisplayVersion() && Properties.Settings.Default.QuietMode)
             {
