@@ -39,7 +39,8 @@ namespace CX1200FWUpdater.Tests
             Properties.Settings.Default["BundledEngineFWFile"] = sBack + "EngineFW.bin";
             try
             {
-                // The new engine string has "01" at index 12, where a Primera string has its version
+                // The engine string that EngineFW.bin installs, E162dPr3_Rev01, has "01" at index
+                // 12, where a Primera string has its version
                 using (new RunningPrinter("CX1200_RIP_FW_C.08", "E162dPr2_Rev11"))
                 using (RunningForm running = new RunningForm())
                 {
