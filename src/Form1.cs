@@ -540,21 +540,21 @@ namespace CX1200FWUpdater
         public bool updateEngine;
         public bool updateRip;
 
-        public int sEngineVersion;
+        public int engineVersion;
         /// <summary>
         /// A char, matching the single-character rip version compared in DisplayVersion and DoWork.
         /// </summary>
-        public char sRipVersion;
+        public char ripVersion;
         public string hostName;
 
-        public RunWorkerArgs(string hostNameIn, string sEngineFileIn, string sRipFileIn, bool updateEngineIn, bool updateRipIn, int sEngineVersionIn, char sRipVersionIn)
+        public RunWorkerArgs(string hostNameIn, string sEngineFileIn, string sRipFileIn, bool updateEngineIn, bool updateRipIn, int engineVersionIn, char ripVersionIn)
         {
             sEngineFile = sEngineFileIn;
             sRipFile = sRipFileIn;
             updateEngine = updateEngineIn;
             updateRip = updateRipIn;
-            sEngineVersion = sEngineVersionIn;
-            sRipVersion = sRipVersionIn;
+            engineVersion = engineVersionIn;
+            ripVersion = ripVersionIn;
             hostName = hostNameIn;
         }
     }
